@@ -1,0 +1,9 @@
+using System.Windows;
+
+
+namespace VallaVik
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace VallaVik
+{
+    internal static class LauncherDefaults
+    {
+        public const string ProductName = "VallaVik";
+        public const string BootstrapConfigUrl = "https://launcher.example/resources/launcher_config.json";
+        public const int DefaultRequestTimeoutSeconds = 60;
+        public const int ConfigRetryCount = 3;
+        public const int PackageDownloadRetryCount = 3;
+        public static readonly TimeSpan RetryBaseDelay = TimeSpan.FromSeconds(2);
+    }
+}
