@@ -110,6 +110,7 @@ namespace VallaVik
                         cancellationToken)
                     .ConfigureAwait(false);
 
+                _packageValidationService.ValidateSha256(packagePath, config.NewClientSha256);
                 ExtractPackageToStaging(packagePath, stagingDirectory);
 
                 ApplyReplaceFolders(config, clientDirectory);
@@ -160,7 +161,7 @@ namespace VallaVik
         {
             Exception lastException = null;
 
-            for (int attempt = 1; attempt <= 3; attempt++)
+            for (int attempt = 1; attempt <= LauncherDefaults.PackageDownloadRetryCount; attempt++)
             {
                 try
                 {
@@ -179,8 +180,8 @@ namespace VallaVik
                     lastException = ex;
                     SafeDeleteFile(destinationPath);
 
-                    _logger.Warn($"Falha no download do cliente (tentativa {attempt}/{3}): {ex.Message}");
-                    if (attempt == 3)
+                    _logger.Warn($"Falha no download do cliente (tentativa {attempt}/{LauncherDefaults.PackageDownloadRetryCount}): {ex.Message}");
+                    if (attempt == LauncherDefaults.PackageDownloadRetryCount)
                     {
                         break;
                     }
