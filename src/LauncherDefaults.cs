@@ -5,7 +5,7 @@ namespace VallaVik
     internal static class LauncherDefaults
     {
         public const string ProductName = "VallaVik";
-        public const string BootstrapConfigUrl = "https://launcher.example/resources/launcher_config.json";
+        public static string BootstrapConfigUrl => Environment.GetEnvironmentVariable("VALLAVIK_BOOTSTRAP_CONFIG_URL") ?? "https://launcher.example/resources/launcher_config.json";
         public const int DefaultRequestTimeoutSeconds = 60;
         public const int ConfigRetryCount = 3;
         public const int PackageDownloadRetryCount = 3;
