@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows;
@@ -65,12 +64,7 @@ namespace VallaVik
 
             try
             {
-                Process.Start(new ProcessStartInfo(executablePath)
-                {
-                    WorkingDirectory = Path.GetDirectoryName(executablePath),
-                    UseShellExecute = true
-                });
-
+                SplashScreen.StartClient(executablePath);
                 return true;
             }
             catch (Exception ex)

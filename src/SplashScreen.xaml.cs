@@ -99,14 +99,7 @@ namespace VallaVik
 
             try
             {
-                // The working directory is the client's own folder, so relative paths inside the
-                // client resolve there rather than in the launcher's folder.
-                Process.Start(new ProcessStartInfo(executablePath)
-                {
-                    WorkingDirectory = Path.GetDirectoryName(executablePath),
-                    UseShellExecute = true
-                });
-
+                StartClient(executablePath);
                 return true;
             }
             catch (Exception ex)
@@ -114,6 +107,17 @@ namespace VallaVik
                 _logger.Error("Falha ao iniciar o cliente automaticamente na SplashScreen.", ex);
                 return false;
             }
+        }
+
+        internal static void StartClient(string executablePath)
+        {
+            // The working directory is the client's own folder, so relative paths inside the
+            // client resolve there rather than in the launcher's folder.
+            Process.Start(new ProcessStartInfo(executablePath)
+            {
+                WorkingDirectory = Path.GetDirectoryName(executablePath),
+                UseShellExecute = true
+            });
         }
     }
 }
