@@ -151,7 +151,7 @@ namespace VallaVik.Tests
             List<(Action<ClientConfig> Setup, string Message)> cases = new List<(Action<ClientConfig>, string)>
             {
                 (config => config.NewClientSha256 = new string('0', 64), ExtractFailedMessage),
-                (config => config.NewClientUrl = Url("evil.zip"), ExtractFailedMessage),
+                (config => { config.NewClientUrl = Url("evil.zip"); config.NewClientSha256 = null; }, ExtractFailedMessage),
                 (config => config.NewClientUrl = config.NewClientUrl.Replace("https:", "http:"), "URL insegura para pacote do cliente: " + Url("client.zip").Replace("https:", "http:")),
                 (config => config.NewClientUrl = Url("missing.zip"), "Falha ao baixar o pacote do cliente. Verifique sua conexão e tente novamente.")
             };
@@ -165,10 +165,6 @@ namespace VallaVik.Tests
                 ClientConfig config = NewConfig("6.0");
                 config.NewClientSha256 = goodSha256;
                 setup(config);
-                if (config.NewClientUrl.EndsWith("evil.zip", StringComparison.Ordinal))
-                {
-                    config.NewClientSha256 = null;
-                }
 
                 UpdateResult result = await updateService.InstallUpdateAsync(config, null, CancellationToken.None);
 

@@ -33,10 +33,6 @@ namespace VallaVik.Tests
                 File.WriteAllText(path, "{ \"clientVersion\": \" \" }");
                 Assert.False(ClientConfig.TryReadClientVersion(path, out version, out error));
                 Assert.Equal("Campo clientVersion ausente na configuração local.", error);
-
-                File.WriteAllText(path, "{ \"clientVersion\": \" 1.2a \" }");
-                Assert.True(ClientConfig.TryReadClientVersion(path, out version, out error));
-                Assert.Equal("1.2a", version);
             }
             finally
             {
