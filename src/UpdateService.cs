@@ -238,6 +238,7 @@ namespace VallaVik
                                 }
 
                                 await output.WriteAsync(buffer, 0, read, timeoutCts.Token).ConfigureAwait(false);
+                                timeoutCts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
                                 totalRead += read;
                                 progress?.Report(new DownloadProgressInfo(totalRead, contentLength));
                             }

@@ -116,20 +116,15 @@ namespace VallaVik.Tests
             config.ReplaceFolders = true;
             config.ReplaceFolderName.Add(new ReplaceFolderName { Name = "maps" });
             config.NewClientSha256 = ServePackage("client.cmd", "cache/eventschedule.json", "maps/world.dat");
-            TaskCompletionSource<bool> reached100 = new TaskCompletionSource<bool>();
-            Progress<DownloadProgressInfo> progress = new Progress<DownloadProgressInfo>(info =>
-            {
-                if (info.Percent == 100)
-                {
-                    reached100.TrySetResult(true);
-                }
-            });
+            // The whole download takes longer than the timeout; each read stays within it.
+            config.RequestTimeoutSeconds = 1;
+            SlowProgress progress = new SlowProgress();
 
             UpdateResult result = await new UpdateService(_logger, new PackageValidationService())
                 .InstallUpdateAsync(config, progress, CancellationToken.None);
 
             Assert.True(result.Success, result.UserMessage);
-            Assert.True(await reached100.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal(100, progress.LastPercent);
             Assert.False(File.Exists(Path.Combine(clientDirectory, "maps", "stale.dat")));
             Assert.Equal("maps/world.dat", File.ReadAllText(Path.Combine(clientDirectory, "maps", "world.dat")));
             Assert.Equal("client.cmd", File.ReadAllText(LauncherPaths.GetClientExecutablePath(config)));
@@ -204,13 +199,19 @@ namespace VallaVik.Tests
 
         /// <summary>
         /// Serves client.zip holding the given entries, each with its own name as content, and
-        /// returns its SHA-256 in lower case.
+        /// padding.dat of random bytes so that the download takes several reads. Returns its
+        /// SHA-256 in lower case.
         /// </summary>
         private string ServePackage(params string[] entryNames)
         {
             string packagePath = Path.Combine(_siteFolder, "client.zip");
             using (ZipArchive archive = ZipFile.Open(packagePath, ZipArchiveMode.Create))
             {
+                using (Stream stream = archive.CreateEntry("padding.dat").Open())
+                {
+                    stream.Write(RandomNumberGenerator.GetBytes(500000));
+                }
+
                 foreach (string entryName in entryNames)
                 {
                     WriteEntry(archive, entryName);
@@ -226,6 +227,20 @@ namespace VallaVik.Tests
             {
                 byte[] content = Encoding.UTF8.GetBytes(entryName);
                 stream.Write(content, 0, content.Length);
+            }
+        }
+
+        /// <summary>
+        /// Reports on the download's own thread and waits each time, as a slow link would.
+        /// </summary>
+        private sealed class SlowProgress : IProgress<DownloadProgressInfo>
+        {
+            public int LastPercent { get; private set; }
+
+            public void Report(DownloadProgressInfo value)
+            {
+                LastPercent = value.Percent;
+                Thread.Sleep(250);
             }
         }
 
