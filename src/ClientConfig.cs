@@ -40,7 +40,7 @@ namespace VallaVik
         public bool CreateDesktopShortcut { get; set; }
 
         [JsonProperty("requestTimeoutSeconds")]
-        public int RequestTimeoutSeconds { get; set; } = 60;
+        public int RequestTimeoutSeconds { get; set; } = LauncherDefaults.DefaultRequestTimeoutSeconds;
 
         [JsonProperty("allowInsecureUrls")]
         public bool AllowInsecureUrls { get; set; }
@@ -70,7 +70,7 @@ namespace VallaVik
 
             if (RequestTimeoutSeconds <= 0)
             {
-                RequestTimeoutSeconds = 60;
+                RequestTimeoutSeconds = LauncherDefaults.DefaultRequestTimeoutSeconds;
             }
         }
 
@@ -78,7 +78,7 @@ namespace VallaVik
         {
             if (RequestTimeoutSeconds <= 0)
             {
-                return 60;
+                return LauncherDefaults.DefaultRequestTimeoutSeconds;
             }
 
             return RequestTimeoutSeconds;
