@@ -43,7 +43,7 @@ namespace VallaVik
                 return Path.Combine(GetClientDirectory(config), candidate);
             }
 
-            return Path.Combine(GetClientDirectory(config), "", candidate);
+            return Path.Combine(GetClientDirectory(config), candidate);
         }
     }
 }
